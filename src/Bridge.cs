@@ -87,8 +87,8 @@ namespace As226
         /// </summary>
         public void Send(byte[] data)
         {
-            // Empty payloads and a missing port are ignored silently rather than reported.
-            if (data.Length == 0)
+            // Null or empty payloads and a missing port are ignored silently rather than reported.
+            if (data == null || data.Length == 0)
             {
                 return;
             }
@@ -109,10 +109,10 @@ namespace As226
         /// </summary>
         private void OnDataReceive(object sender, SerialDataReceivedEventArgs e)
         {
-            // Runs on the serial port's event thread; the buffer is sized from BytesToRead at that
-            // moment.
+            // Runs on the serial port's event thread; the buffer is sized from BytesToRead once and
+            // exactly that many bytes are read, so bytes arriving meanwhile wait for the next event.
             byte[] buffer = new byte[serialPort.BytesToRead];
-            serialPort.Read(buffer, 0, serialPort.BytesToRead);
+            serialPort.Read(buffer, 0, buffer.Length);
             // The listener runs on a thread-pool task, so it must marshal to the UI thread itself
             // and may see chunks out of order.
             Task.Run(() =>

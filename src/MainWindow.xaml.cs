@@ -118,7 +118,6 @@ namespace As226
                                     step3State = 0;//出错重发
                                 }
                             }
-                            step3Ok = true;
                         }
                         if (data[0] == 0xff && data[1] == 0x23)
                         {
