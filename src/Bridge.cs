@@ -29,6 +29,7 @@ namespace As226
 
         public string PortName;//端口名
         private OnDataReceiveListener onDataReceiveListener;//监听器
+        private Task lastDelivery = Task.CompletedTask;//上一块数据的转发
 
         /// <summary>
         /// 连接
@@ -51,8 +52,7 @@ namespace As226
             // behind on this instance.
             serialPort.DataReceived += OnDataReceive;//添加数据接受监听
             this.PortName = portName;
-            // A null listener is accepted here, yet OnDataReceive calls it unconditionally once
-            // data arrives.
+            // A null listener is accepted here; received data is then read and dropped.
             this.onDataReceiveListener = onDataReceiveListenerParams;//赋值监听器
         }
 
@@ -110,14 +110,14 @@ namespace As226
         private void OnDataReceive(object sender, SerialDataReceivedEventArgs e)
         {
             // Runs on the serial port's event thread; the buffer is sized from BytesToRead once and
-            // exactly that many bytes are read, so bytes arriving meanwhile wait for the next event.
+            // cut to what Read returns, so bytes arriving meanwhile wait for the next event.
             byte[] buffer = new byte[serialPort.BytesToRead];
-            serialPort.Read(buffer, 0, buffer.Length);
-            // The listener runs on a thread-pool task, so it must marshal to the UI thread itself
-            // and may see chunks out of order.
-            Task.Run(() =>
+            Array.Resize(ref buffer, serialPort.Read(buffer, 0, buffer.Length));
+            // The listener runs on a thread-pool task after the one for the previous chunk, so it
+            // must marshal to the UI thread itself and sees chunks in order.
+            lastDelivery = lastDelivery.ContinueWith(t =>
             {
-                onDataReceiveListener.OnDataReceive(buffer);
+                onDataReceiveListener?.OnDataReceive(buffer);
             });
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
@@ -19,7 +20,7 @@ namespace As226
     public partial class MainWindow : Window
     {
         private string[] portNames;
-        private Queue<byte[]> receiveData = new Queue<byte[]>();
+        private ConcurrentQueue<byte[]> receiveData = new ConcurrentQueue<byte[]>();
         private int sendIdx = 1;
         private int recvIdx = 1;
 
@@ -33,7 +34,7 @@ namespace As226
         private static int step4State;
         private static bool doUpgrade;
         private static byte upgradeType;
-        private static byte packetNumber;
+        private static ushort packetNumber;
         public MainWindow()
         {
             InitializeComponent();
@@ -76,9 +77,8 @@ namespace As226
             {
                 while (true)
                 {
-                    if (receiveData.Count > 0)
+                    if (receiveData.TryDequeue(out byte[] data))
                     {
-                        byte[] data = receiveData.Dequeue();
                         // Frames starting 0xFF 0x20 answer the start-upgrade request: byte 2
                         // echoes the upgrade type and byte 3 is a status, where 0 means accepted.
                         // Any other type or status sets step1State back to 0 so the upgrade task
@@ -606,7 +606,7 @@ namespace As226
                     packetNumber = 0;
                     doUpgrade = true;
                     int countMS = 0;
-                    FileStream fileStream = new FileStream(filePath, FileMode.Open);
+                    using FileStream fileStream = new FileStream(filePath, FileMode.Open);
                     byte[] data = null;
                     // Step 1 is resent whenever the receive loop resets step1State to 0 after a
                     // wrong type or a nonzero status. Setting step1State to 1 after sending means
@@ -684,14 +684,14 @@ namespace As226
                             countMS++;
                         }
                         Console.WriteLine(String.Format("第{0}发送成功", packetNumber));
-                        // packetNumber is a byte, and it is the same value the receive loop
-                        // compares against the echoed number.
+                        // packetNumber is sent in two bytes, and it is the same value the receive
+                        // loop compares against the echoed number.
                         packetNumber++;
                     } while (bytes.Length == 512 && doUpgrade);
                     Console.WriteLine("步骤3完成");
 
-                    // The reader and the stream are closed before step 4. They are closed only on
-                    // this path, after the packet loop has finished.
+                    // The reader and the stream are closed before step 4. If the task fails earlier,
+                    // the using declaration closes the stream.
                     reader.Close();
                     fileStream.Close();
                     Console.WriteLine("总共读取:" + total + "字节");
@@ -728,7 +728,7 @@ namespace As226
                     // started from chooseFileAndUpgrade.
                     isUpgrading = false;
 
-                });
+                }).ContinueWith(t => isUpgrading = false);
             }
 
         }

@@ -89,13 +89,14 @@ namespace SerialDebugTool.Tests
         }
 
         [Fact]
-        public void ManySmallPiecesAllReachTheListener()
+        public void ManySmallPiecesAllReachTheListenerInOrder()
         {
             const int count = 3000;
-            for (int i = 0; i < count; i++) device.Write(new byte[] { (byte)i }, 0, 1);
+            byte[] sent = Enumerable.Range(0, count).Select(i => (byte)i).ToArray();
+            for (int i = 0; i < count; i++) device.Write(sent, i, 1);
             Assert.True(WaitFor(() => ReceivedCount() >= count));
             Thread.Sleep(200);
-            Assert.Equal(count, ReceivedCount());
+            lock (received) Assert.Equal(sent, received.SelectMany(d => d).ToArray());
         }
 
         [Fact]
