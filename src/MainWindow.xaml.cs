@@ -381,43 +381,43 @@ namespace As226
 
         private void Send11_main(object sender, RoutedEventArgs e)
         {
-            loadCommand(HexUtil.ByteToHexString(Protocol.queryData(0)));
+            loadCommand(HexUtil.ByteToHexString(Protocol.queryData(Protocol.DEVICE_MAIN)));
         }
         private void Send11_wkb(object sender, RoutedEventArgs e)
         {
-            loadCommand(HexUtil.ByteToHexString(Protocol.queryData(1)));
+            loadCommand(HexUtil.ByteToHexString(Protocol.queryData(Protocol.DEVICE_WKB)));
         }
         private void Send12_main(object sender, RoutedEventArgs e)
         {
-            loadCommand(HexUtil.ByteToHexString(Protocol.queryState(0)));
+            loadCommand(HexUtil.ByteToHexString(Protocol.queryState(Protocol.DEVICE_MAIN)));
         }
         private void Send12_wkb(object sender, RoutedEventArgs e)
         {
-            loadCommand(HexUtil.ByteToHexString(Protocol.queryState(1)));
+            loadCommand(HexUtil.ByteToHexString(Protocol.queryState(Protocol.DEVICE_WKB)));
         }
         private void Send13_main(object sender, RoutedEventArgs e)
         {
-            loadCommand(HexUtil.ByteToHexString(Protocol.queryVersion(0)));
+            loadCommand(HexUtil.ByteToHexString(Protocol.queryVersion(Protocol.DEVICE_MAIN)));
         }
         private void Send13_wkb(object sender, RoutedEventArgs e)
         {
-            loadCommand(HexUtil.ByteToHexString(Protocol.queryVersion(1)));
+            loadCommand(HexUtil.ByteToHexString(Protocol.queryVersion(Protocol.DEVICE_WKB)));
         }
         private void Send14_main(object sender, RoutedEventArgs e)
         {
-            loadCommand(HexUtil.ByteToHexString(Protocol.queryBootState(0)));
+            loadCommand(HexUtil.ByteToHexString(Protocol.queryBootState(Protocol.DEVICE_MAIN)));
         }
         private void Send14_wkb(object sender, RoutedEventArgs e)
         {
-            loadCommand(HexUtil.ByteToHexString(Protocol.queryBootState(1)));
+            loadCommand(HexUtil.ByteToHexString(Protocol.queryBootState(Protocol.DEVICE_WKB)));
         }
         private void Send15_main(object sender, RoutedEventArgs e)
         {
-            loadCommand(HexUtil.ByteToHexString(Protocol.querySelfCheck(0)));
+            loadCommand(HexUtil.ByteToHexString(Protocol.querySelfCheck(Protocol.DEVICE_MAIN)));
         }
         private void Send15_wkb(object sender, RoutedEventArgs e)
         {
-            loadCommand(HexUtil.ByteToHexString(Protocol.querySelfCheck(1)));
+            loadCommand(HexUtil.ByteToHexString(Protocol.querySelfCheck(Protocol.DEVICE_WKB)));
         }
         private void Send21_mk(object sender, RoutedEventArgs e)
         {

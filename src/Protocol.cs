@@ -206,7 +206,7 @@ namespace As226
         public static byte[] buildCommand(byte device, byte command, byte[] data)
         {
             List<byte> buffers = new List<byte>();
-            buffers.Add(0x55);
+            buffers.Add(start);
             buffers.Add(device);
             buffers.Add(command);
             // The length field counts the data plus 2; a one-byte payload gives 3.
@@ -227,7 +227,7 @@ namespace As226
             }
             buffers.Add((byte)((crc >> 8) & 0xff));
             buffers.Add((byte)(crc & 0xff));
-            buffers.Add(0xAA);
+            buffers.Add(end);
             return buffers.ToArray();
         }
     }
