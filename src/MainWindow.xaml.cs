@@ -165,7 +165,7 @@ namespace As226
             }
             // Input may be written as "0x01 0x02", "01 02" or "0102". All three reduce to the same
             // digit string.
-            string content = this.command.Text.ToString().Trim();
+            string content = this.command.Text.Trim();
             content = content.Replace("0x", "");
             content = content.Replace("0X", "");
             content = content.Replace(" ", "");
@@ -299,13 +299,13 @@ namespace As226
             String _serialPortName = this.portNames[this.serial_port_name.SelectedIndex];
             int _baudRate;
             // A value that does not parse, or a value of 0, is rejected before any port is opened.
-            if (!int.TryParse(this.baud_rate.Text.ToString().Trim(), out _baudRate) || _baudRate == 0)
+            if (!int.TryParse(this.baud_rate.Text.Trim(), out _baudRate) || _baudRate == 0)
             {
                 MessageBox.Show("请设置波特率");
                 return;
             }
             int _dataBits;
-            if (!int.TryParse(this.data_bits.Text.ToString().Trim(), out _dataBits) || _dataBits == 0)
+            if (!int.TryParse(this.data_bits.Text.Trim(), out _dataBits) || _dataBits == 0)
             {
                 MessageBox.Show("请设置数据位");
                 return;
@@ -521,13 +521,11 @@ namespace As226
         }
         private void Send44_open(object sender, RoutedEventArgs e)
         {
-            byte type = 0x01;
-            loadCommand(HexUtil.ByteToHexString(Protocol.mkCycleControl(1, type, 50, 60)));
+            loadCommand(HexUtil.ByteToHexString(Protocol.mkCycleControl(1, 0x01, 50, 60)));
         }
         private void Send44_close(object sender, RoutedEventArgs e)
         {
-            byte type = 0x01;
-            loadCommand(HexUtil.ByteToHexString(Protocol.mkCycleControl(0, type, 50, 60)));
+            loadCommand(HexUtil.ByteToHexString(Protocol.mkCycleControl(0, 0x01, 50, 60)));
         }
         private void Send45_send(object sender, RoutedEventArgs e)
         {
@@ -535,13 +533,11 @@ namespace As226
         }
         private void Send45_start(object sender, RoutedEventArgs e)
         {
-            byte type = 0x03;
-            loadCommand(HexUtil.ByteToHexString(Protocol.mkRongJieControl(1, type)));
+            loadCommand(HexUtil.ByteToHexString(Protocol.mkRongJieControl(1, 0x03)));
         }
         private void Send45_stop(object sender, RoutedEventArgs e)
         {
-            byte type = 0x03;
-            loadCommand(HexUtil.ByteToHexString(Protocol.mkRongJieControl(0, type)));
+            loadCommand(HexUtil.ByteToHexString(Protocol.mkRongJieControl(0, 0x03)));
         }
         private void Send61_1(object sender, RoutedEventArgs e)
         {
