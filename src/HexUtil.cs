@@ -51,8 +51,8 @@ namespace As226
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < buffer.Length; i++)
             {
-                byte high = (byte)(((buffer[i] >> 4)) & 0x0f);
-                byte low = (byte)(((buffer[i])) & 0x0f);
+                byte high = (byte)((buffer[i] >> 4) & 0x0f);
+                byte low = (byte)(buffer[i] & 0x0f);
                 sb.Append(string.Format("0x{0}{1} ", byteToHex(high), byteToHex(low)));
             }
             return sb.ToString();
@@ -74,7 +74,7 @@ namespace As226
                 return 'F';
             // Nibbles 0 to 9 are found by their decimal text, which matches a single HEXSTR
             // character.
-            return HEXSTR[HEXSTR.IndexOf(v.ToString() + "")];
+            return HEXSTR[HEXSTR.IndexOf(v.ToString())];
         }
 
         private static byte charToByte(char c)
