@@ -719,10 +719,8 @@ namespace As226
                         Console.WriteLine("步骤4完成");
                         MessageBox.Show("升级成功");
                     }
-                    // isUpgrading is cleared however the task ended, so a new upgrade can be
-                    // started from chooseFileAndUpgrade.
-                    isUpgrading = false;
-
+                    // The continuation below clears isUpgrading however the task ended, so a new
+                    // upgrade can be started from chooseFileAndUpgrade.
                 }).ContinueWith(t => isUpgrading = false);
             }
 
